@@ -32,7 +32,7 @@ internal readonly record struct Hotkey(Keys Modifiers, Keys Key)
 
         Keys modifiers = Keys.None;
         Keys? key = null;
-        foreach (string part in text.Split('+', StringSplitOptions.TrimEntries | StringSplitOptions.RemoveEmptyEntries))
+        foreach (string part in text.Split('+').Select(p => p.Trim()).Where(p => p.Length > 0))
         {
             switch (part.ToLowerInvariant())
             {

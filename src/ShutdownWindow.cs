@@ -61,8 +61,8 @@ internal sealed partial class ShutdownWindow : Form
             case WM_ENDSESSION:
                 // WParam is nonzero only when the session is really ending; a cancelled shutdown
                 // keeps the app running.
-                if (m.WParam != 0) exit();
-                m.Result = 0;
+                if (m.WParam != IntPtr.Zero) exit();
+                m.Result = IntPtr.Zero;
                 return;
             case WM_CLOSE:
                 // Default handling runs first, then the message loop is told to exit.

@@ -91,7 +91,7 @@ internal static class ExplorerSelection
             {
                 // Several tabs of one Explorer window share the same HWND, so a handle match alone
                 // cannot tell which tab is shown.
-                if ((int)window.HWND != foreground)
+                if ((IntPtr)(int)window.HWND != foreground)
                 {
                     continue;
                 }

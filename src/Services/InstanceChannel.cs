@@ -45,9 +45,9 @@ internal sealed class InstanceChannel : IDisposable {
 			try {
 				// A fresh server per connection: each client sends its lines and closes, so the
 				// pipe is recreated for the next launch.
-				await using var server = NamedPipeServerStreamAcl.Create(PipeName,
+				using var server = new NamedPipeServerStream(PipeName,
 					PipeDirection.In, -1, PipeTransmissionMode.Byte, PipeOptions.Asynchronous,
-					inBufferSize: 0, outBufferSize: 0, pipeSecurity: Security());
+					0, 0, Security());
 				await server.WaitForConnectionAsync(token);
 
 				using var reader = new StreamReader(server, Encoding.UTF8);

@@ -24,7 +24,7 @@ internal sealed class KeyboardHook : IDisposable {
 		callback = OnKey;
 		hook = NativeMethods.SetWindowsHookEx(NativeMethods.WH_KEYBOARD_LL, callback,
 			NativeMethods.GetModuleHandle(null), 0);
-		if (hook == nint.Zero) {
+		if (hook == IntPtr.Zero) {
 			throw new InvalidOperationException(
 				$"Cannot install the keyboard hook (error {System.Runtime.InteropServices.Marshal.GetLastWin32Error()}).");
 		}
