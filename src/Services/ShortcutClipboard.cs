@@ -64,13 +64,13 @@ internal static class ShortcutClipboard {
 			name = target.Replace(":", "").Replace("\\", "").Replace("/", "");
 		}
 
-		var trunk = name + " - " + Suffix();
-		var link = Path.Combine(Folder, trunk + ".lnk");
+		var baseName = name + " - " + Suffix();
+		var link = Path.Combine(Folder, baseName + ".lnk");
 		var n = 2;
 		// Two targets with the same name, such as two folders called Docs, become "Docs -
 		// Shortcut.lnk" and "Docs - Shortcut (2).lnk".
 		while (File.Exists(link)) {
-			link = Path.Combine(Folder, $"{trunk} ({n}).lnk");
+			link = Path.Combine(Folder, $"{baseName} ({n}).lnk");
 			n++;
 		}
 
