@@ -129,14 +129,14 @@ internal static class ExplorerSelection
     {
         try
         {
-            object missing = 0;
-            object filter = Type.Missing;
+            object location = 0;
+            object locationRoot = Type.Missing;
             int hwnd = 0;
 
             // The value 8 selects the desktop window class and 1 asks for the dispatch object;
             // only the returned window is used, so hwnd is discarded.
             dynamic? desktop = shell.Windows().FindWindowSW(
-                ref missing, ref filter, 8, out hwnd, 1);
+                ref location, ref locationRoot, 8, out hwnd, 1);
 
             return desktop?.Document;
         }
