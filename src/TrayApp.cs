@@ -67,8 +67,7 @@ internal sealed class TrayApp : ApplicationContext
     private ContextMenuStrip BuildMenu()
     {
         ContextMenuStrip menu = new();
-        ToolStripItemCollection items = menu.Items;
-        items.Add(new ToolStripMenuItem($"{AppInfo.Name} {AppInfo.Version}") { Enabled = false });
+        menu.Items.Add(new ToolStripMenuItem($"{AppInfo.Name} {AppInfo.Version}") { Enabled = false });
         menu.Items.Add(new ToolStripSeparator());
         hotkeyItem.Click += (_, _) => ChangeHotkey();
         UpdateHotkeyItem();
