@@ -78,7 +78,7 @@ internal static class ShortcutClipboard {
 	}
 
 	// The pasted names are seen by the user, so they follow the user's language.
-	static string Suffix() => System.Globalization.CultureInfo.CurrentUICulture.TwoLetterISOLanguageName switch {
+	static string Suffix() => CultureInfo.CurrentUICulture.TwoLetterISOLanguageName switch {
 		"de" => "Verknüpfung",
 		"fr" => "Raccourci",
 		"it" => "Collegamento",
