@@ -5,7 +5,7 @@ namespace ShortcutFile;
 /// </summary>
 internal readonly record struct Hotkey(Keys Modifiers, Keys Key)
 {
-    // Ctrl+Alt+C. Atomic ops need Ctrl or Alt so plain typing is never hijacked.
+    // Ctrl+Alt+C: with Ctrl and Alt, plain typing is never hijacked.
     public static Hotkey Default { get; } = new(Keys.Control | Keys.Alt, Keys.C);
 
     /// <summary>

@@ -24,7 +24,7 @@ internal sealed class InstanceChannel : IDisposable {
 	static readonly string PipeName = $"ShortcutFile.{Environment.UserName}";
 
 	/// <summary>
-	/// Fires for every pick another launch delivers while this one is running.
+	/// Fires for every batch of paths another launch delivers while this one is running.
 	/// </summary>
 	public event Action<IReadOnlyList<string>>? Received;
 
